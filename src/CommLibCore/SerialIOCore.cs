@@ -98,9 +98,10 @@ public static short Send(SerialIOCore* core, sbyte* data, int size)
 {
 byte[] bytes = new ReadOnlySpan<byte>(data, size).ToArray();
 short result = Run(core, SendError, port => port.Write(bytes, 0, bytes.Length));
-if (result == 0 && Owner(core).NotifySendComplete)
+SerialIO owner = Owner(core);
+if (result == 0 && owner.NotifySendComplete)
 {
-Owner(core).RaiseCommSend();
+owner.RaiseCommSend();
 }
 return result;
 }
