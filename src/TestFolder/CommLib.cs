@@ -453,7 +453,7 @@ namespace CommLib
             get => m_byteParityReplace;
         }
 
-        [DefaultValue(ErrorNotifyValues.ByEvent)]
+        [DefaultValue(ErrorNotifyValues.ByException)]
         public ErrorNotifyValues ErrorNotifyType
         {
             get => m_errorNotifyValue;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Ports;
@@ -67,6 +68,7 @@ io.OnCommError += (sender, args) => reported.Add(args);
 Assert.Throws<CommException>(() => io.OpenComm());
 Assert.Empty(reported);
 io.ErrorNotifyType = ErrorNotifyValues.ByEvent;
+Assert.True(TypeDescriptor.GetProperties(io)["ErrorNotifyType"].ShouldSerializeValue(io));
 Assert.Equal(thrown.MajorErrorCode, io.OpenComm());
 Assert.Equal(thrown.MajorErrorCode, reported.Single().MajorErrorCode);
 Assert.NotEqual(0, reported.Single().MinorErrorCode);
