@@ -9,9 +9,9 @@ namespace CommLib
 {
     public class CommErrorEventArgs : EventArgs
     {
-        private int m_lMajorErrorCode = new();
+        private int m_lMajorErrorCode;
 
-        private int m_lMinorErrorCode = new();
+        private int m_lMinorErrorCode;
 
         public CommErrorEventArgs()
         {
@@ -34,7 +34,7 @@ namespace CommLib
 
     public class CommLineEventArgs : EventArgs
     {
-        private int m_lEventMask = new();
+        private int m_lEventMask;
 
         public CommLineEventArgs()
         {
@@ -73,7 +73,7 @@ namespace CommLib
 
     public class CommTransferEndEventArgs : EventArgs
     {
-        private short m_sResult = new();
+        private short m_sResult;
 
         public CommTransferEndEventArgs()
         {
@@ -90,7 +90,7 @@ namespace CommLib
     [ToolboxBitmap(typeof(SerialIO), "SerialIO.ico")]
     public partial class SerialIO : Component
     {
-        private ParityValues m_sParity = new();
+        private ParityValues m_sParity;
         private unsafe SerialIOCore* m_pComm;
         private unsafe Crc* m_pCrc;
         private CommErrorEventHandler m_onCommError;

@@ -4,9 +4,9 @@ namespace CommLib
 {
     public class CommException : Exception
     {
-        private int m_majorErrorCode = new();
+        private int m_majorErrorCode;
 
-        private int m_minorErrorCode = new();
+        private int m_minorErrorCode;
 
         public CommException(int ma, int mi)
         {
