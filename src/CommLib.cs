@@ -194,8 +194,7 @@ namespace CommLib
 
         public unsafe short Send(IntPtr p)
         {
-            void* data = p.ToPointer();
-            short result = SerialIOCoreNative.Send(m_pComm, (sbyte*)data, IntPtr.Size);
+            short result = SerialIOCoreNative.Send(m_pComm, (sbyte*)p.ToPointer(), IntPtr.Size);
             GC.KeepAlive(this);
             return result;
         }
