@@ -1,9 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Drawing;
-using System.Runtime;
 using System.Runtime.CompilerServices;
-using System.Runtime.InteropServices;
 
 namespace CommLib
 {
@@ -400,49 +398,42 @@ namespace CommLib
         [DefaultValue(false)]
         public bool DTREnable
         {
-            [return: MarshalAs(UnmanagedType.U1)]
             get => m_bDTREnable;
         }
 
         [DefaultValue(false)]
         public bool NullDiscard
         {
-            [return: MarshalAs(UnmanagedType.U1)]
             get => m_bNullDiscard;
         }
 
         [DefaultValue(false)]
         public bool RTSEnable
         {
-            [return: MarshalAs(UnmanagedType.U1)]
             get => m_bRTSEnable;
         }
 
         [DefaultValue(false)]
         public bool DebugTrace
         {
-            [return: MarshalAs(UnmanagedType.U1)]
             get => m_bDebugTrace;
         }
 
         [DefaultValue(false)]
         public bool NotifySendComplete
         {
-            [return: MarshalAs(UnmanagedType.U1)]
             get => m_bNotifySendComplete;
         }
 
         [DefaultValue(false)]
         public bool ShowErrorMessage
         {
-            [return: MarshalAs(UnmanagedType.U1)]
             get => m_bShowErrorMessage;
         }
 
         [DefaultValue(false)]
         public bool AbortTransfer
         {
-            [return: MarshalAs(UnmanagedType.U1)]
             get => m_bAbortTransfer;
         }
 
@@ -462,9 +453,7 @@ namespace CommLib
         [DefaultValue(true)]
         public bool UseOldInitMethod
         {
-            [return: MarshalAs(UnmanagedType.U1)]
             get => m_bUseOldInitMethod;
-            [param: MarshalAs(UnmanagedType.U1)]
             set { }
         }
 
@@ -581,7 +570,7 @@ namespace CommLib
             m_errorNotifyValue = ErrorNotifyValues.ByException;
         }
 
-        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        protected override void Dispose(bool disposing)
         {
             if (disposing)
             {
