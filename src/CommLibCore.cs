@@ -8,10 +8,10 @@ namespace CommLib
 
         private int m_minorErrorCode;
 
-        public CommException(int ma, int mi)
+        public CommException(int majorErrorCode, int minorErrorCode)
         {
-            m_majorErrorCode = ma;
-            m_minorErrorCode = mi;
+            m_majorErrorCode = majorErrorCode;
+            m_minorErrorCode = minorErrorCode;
         }
 
         public CommException()
